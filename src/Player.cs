@@ -58,6 +58,8 @@ public sealed class Player : IDisposable
         // Made here so that its stopped event comes back through this thread's synchronization
         // context, the UI thread's.
         var output = new WaveOutEvent();
+        // Subscribed before Play: a play that runs out at once takes the handlers as they are then.
+        output.PlaybackStopped += OnStopped;
         try
         {
             output.Init(samples);
@@ -68,7 +70,6 @@ public sealed class Player : IDisposable
             output.Dispose();
             throw;
         }
-        output.PlaybackStopped += OnStopped;
         _from = from;
         _output = output;
     }

@@ -36,8 +36,10 @@ public static class Time
     {
         seconds = 0;
         var parts = text.Trim().Split(':');
+        // double.TryParse takes "NaN" and "Infinity" whatever the styles, hence the finite check.
         if (parts.Length > 2
-            || !double.TryParse(parts[^1], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var secs))
+            || !double.TryParse(parts[^1], NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out var secs)
+            || !double.IsFinite(secs))
         {
             return false;
         }

@@ -35,6 +35,7 @@ public class TimeTests
     [InlineData("")]
     [InlineData("   ")]
     [InlineData("abc")]
+    [InlineData("NaN")]
     [InlineData("-5")]
     [InlineData("-1:05")]
     [InlineData("1:2:3")]
