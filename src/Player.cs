@@ -36,10 +36,17 @@ public sealed class Player : IDisposable
     /// </summary>
     public double Position => _output is { } output ? _from + output.GetPositionTimeSpan().TotalSeconds : _parked;
 
+    /// <summary>
+    /// Makes <paramref name="path"/> the file to play. The new file opens before anything stops,
+    /// so one that won't open throws and leaves the old file playing or playable.
+    /// </summary>
     public void Open(string path)
     {
-        Close();
-        _source = new AudioSource(path);
+        var source = new AudioSource(path);
+        Release();
+        _source?.Dispose();
+        _source = source;
+        _parked = 0;
     }
 
     /// <summary>
@@ -93,15 +100,19 @@ public sealed class Player : IDisposable
         }
     }
 
-    public void Close()
+    /// <summary>
+    /// Stops whatever plays, without raising Finished. The file stays open, so a load that fails
+    /// after this leaves the old file playable.
+    /// </summary>
+    public void Close() => Release();
+
+    /// <summary>Stops whatever plays and lets go of the file.</summary>
+    public void Dispose()
     {
         Release();
         _source?.Dispose();
         _source = null;
-        _parked = 0;
     }
-
-    public void Dispose() => Close();
 
     private void OnStopped(object? sender, StoppedEventArgs e)
     {

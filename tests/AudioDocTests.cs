@@ -50,6 +50,26 @@ public class AudioDocTests : IDisposable
     }
 
     [Fact]
+    public void Load_reads_a_24_bit_extensible_wav()
+    {
+        // Half a second of 8 kHz stereo, the left channel at 0.5 for the first 5 ms, then quiet.
+        string path = Path.Combine(_dir, "24-bit.wav");
+        using (var writer = new WaveFileWriter(path, new WaveFormatExtensible(8000, 24, 2)))
+        {
+            for (int frame = 0; frame < 4000; frame++)
+            {
+                writer.WriteSample(frame < 40 ? 0.5f : 0.01f);
+                writer.WriteSample(0.01f);
+            }
+        }
+        var doc = AudioDoc.Load(path, null, CancellationToken.None);
+
+        Assert.Equal(0.5, doc.Seconds, 9);
+        Assert.Equal(0.5f, doc.Peaks[0], 3);
+        Assert.Equal(0.01f, doc.Peaks[1], 3);
+    }
+
+    [Fact]
     public void Load_stops_when_cancelled()
     {
         string path = LoudThenQuiet();
