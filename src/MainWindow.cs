@@ -126,9 +126,12 @@ public partial class MainWindow : Window
         this._loading?.Cancel();
         var cancel = new CancellationTokenSource();
         this._loading = cancel;
-        // Whatever was playing belongs to the old file, so it stops before decoding starts.
+        // Whatever was playing belongs to the old file, so it stops before decoding starts. The
+        // label follows at once: a load that then fails leaves the old file on screen, and a PAUSE
+        // label left over from it would stand over a stopped player.
         this._player.Close();
         this._tick.Stop();
+        this.ShowPlayState();
 
         this.LoadingText.Text = "READING  " + Path.GetFileName(path).ToUpperInvariant();
         this.LoadingBar.Value = 0;

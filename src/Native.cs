@@ -60,7 +60,8 @@ public static class Native
     {
         try
         {
-            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true });
+            // Disposing lets go of the handle to the started program, which carries on running.
+            Process.Start(new ProcessStartInfo(target) { UseShellExecute = true })?.Dispose();
         }
         catch
         {
