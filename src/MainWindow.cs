@@ -273,11 +273,11 @@ public partial class MainWindow : Window
             {
                 // Start stays at least 0.01 s before the end. With the end at 20.00, a typed 25
                 // gives 19.99.
-                Wave.SetSelection(Math.Min(seconds, Wave.SelEnd - 0.01), Wave.SelEnd);
+                Wave.SetSelection(Math.Min(seconds, Wave.SelEnd - WaveformView.MinLength), Wave.SelEnd);
             }
             else
             {
-                Wave.SetSelection(Wave.SelStart, Math.Max(seconds, Wave.SelStart + 0.01));
+                Wave.SetSelection(Wave.SelStart, Math.Max(seconds, Wave.SelStart + WaveformView.MinLength));
             }
         }
 
@@ -315,11 +315,11 @@ public partial class MainWindow : Window
                 {
                     // Clamped like a typed value: with start 10.00 and end 10.05, Up gives 10.04,
                     // not 10.10.
-                    Wave.SetSelection(Math.Min(Wave.SelStart + step, Wave.SelEnd - 0.01), Wave.SelEnd);
+                    Wave.SetSelection(Math.Min(Wave.SelStart + step, Wave.SelEnd - WaveformView.MinLength), Wave.SelEnd);
                 }
                 else
                 {
-                    Wave.SetSelection(Wave.SelStart, Math.Max(Wave.SelEnd + step, Wave.SelStart + 0.01));
+                    Wave.SetSelection(Wave.SelStart, Math.Max(Wave.SelEnd + step, Wave.SelStart + WaveformView.MinLength));
                 }
                 // The box keeps focus, so ShowSelection won't refresh it.
                 box.Text = Time.Format(ReferenceEquals(box, this.StartBox) ? Wave.SelStart : Wave.SelEnd);
@@ -343,7 +343,7 @@ public partial class MainWindow : Window
         }
         var at = this.Wave.Playhead;
         // With the end at 20 and the playhead at 30, the cut becomes 30 to 30.01.
-        Wave.SetSelection(at, Math.Max(Wave.SelEnd, at + 0.01));
+        Wave.SetSelection(at, Math.Max(Wave.SelEnd, at + WaveformView.MinLength));
     }
 
     /// Ends the cut at the playhead, pulling the start back if it would come after it.
@@ -355,7 +355,7 @@ public partial class MainWindow : Window
         }
         var at = this.Wave.Playhead;
         // With the start at 40 and the playhead at 35, the cut becomes 34.99 to 35.
-        Wave.SetSelection(Math.Min(Wave.SelStart, at - 0.01), at);
+        Wave.SetSelection(Math.Min(Wave.SelStart, at - WaveformView.MinLength), at);
     }
 
     /// Sets the whole cut at once.
