@@ -176,7 +176,7 @@ public sealed class WaveformView : FrameworkElement {
             new Point(0, Math.Round(waveH / 2) + 0.5),
             new Point(w, Math.Round(waveH / 2) + 0.5));
 
-        Geometry wave2 = WaveGeometry(w, waveH);
+        Geometry wave = WaveGeometry(w, waveH);
 
         // The selection fills the full height, so it's a plain rectangle.
         double px0 = X(_selStart), px1 = X(_selEnd);
@@ -185,14 +185,14 @@ public sealed class WaveformView : FrameworkElement {
         Rect sel = new(new Point(Math.Max(0, px0), 0), new Point(Math.Min(w, Math.Max(px0, px1)), waveH));
 
         // unselected waveform: dim sandstone
-        dc.DrawGeometry(WaveDim, null, wave2);
+        dc.DrawGeometry(WaveDim, null, wave);
 
         // selection: orange fill + lit waveform
         if (sel.Width > 0) {
             dc.DrawRectangle(SelFill, null, sel);
             // The lit waveform is drawn over the dim one, but only inside the selection.
             dc.PushClip(new RectangleGeometry(sel));
-            dc.DrawGeometry(WaveLit, null, wave2);
+            dc.DrawGeometry(WaveLit, null, wave);
             dc.Pop();
         }
 
@@ -230,7 +230,7 @@ public sealed class WaveformView : FrameworkElement {
 
         // Scales so the loudest peak fills the height. The 0.02 floor caps the gain at 50× for
         // near-silent tracks.
-        float[] peaks = _doc!.Peaks; float maxAmp = 1f / Math.Max(_doc.MaxPeak, 0.02f);
+        float[] peaks = _doc!.Peaks; float gain = 1f / Math.Max(_doc.MaxPeak, 0.02f);
         double mid = waveH / 2, amp = waveH / 2 - 8;
         // Only columns covered by the track get envelope points. The rest of the width stays
         // empty.
@@ -250,7 +250,7 @@ public sealed class WaveformView : FrameworkElement {
             float m = 0; for (int p = p0; p < p1; p++) if (peaks[p] > m) m = peaks[p];
             // 8 DIP margin top and bottom. The 0.6 DIP minimum keeps silence visible as a thin
             // line.
-            top[i] = Math.Max(0.6, Math.Min(1f, m * maxAmp) * amp);
+            top[i] = Math.Max(0.6, Math.Min(1f, m * gain) * amp);
         }
 
         StreamGeometry geo = new();
