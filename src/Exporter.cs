@@ -175,13 +175,13 @@ public static class Exporter
         var taken = new List<Mp3Frame>();
         // Walks back from the newest collected frame until the payloads cover needBytes; Insert(0)
         // keeps the frames in stream order.
-        for (int i = 0, frame = pool.Count - 1; frame >= 0 && i < needBytes; frame--)
+        for (int covered = 0, index = pool.Count - 1; index >= 0 && covered < needBytes; index--)
         {
-            var f = pool[frame];
+            var f = pool[index];
             // The header, any CRC and the side info hold no main data, so they don't count toward
             // the reservoir.
-            int sideInfo = ((f.RawData[1] & 1) == 0 ? 6 : 4) + SideInfoLength(f.RawData);
-            i += f.FrameLength - sideInfo;
+            int mainDataAt = ((f.RawData[1] & 1) == 0 ? 6 : 4) + SideInfoLength(f.RawData);
+            covered += f.FrameLength - mainDataAt;
             taken.Insert(0, f);
         }
         return taken;
